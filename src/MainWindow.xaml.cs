@@ -185,6 +185,10 @@ public partial class MainWindow : Window
         _cts               = new CancellationTokenSource();
         var ct             = _cts.Token;
         string? extractedDir = null;
+        // The drive and its media are copied first because the drive list stays usable during the
+        // burn and can change _selectedDriveId and _mediaInfo after each await.
+        var driveId        = _selectedDriveId;
+        var mediaInfo      = _mediaInfo;
         BurnBtn.IsEnabled  = false;
         CancelBtn.Visibility = Visibility.Visible;
         ProgressCard.Visibility = Visibility.Visible;
@@ -205,7 +209,7 @@ public partial class MainWindow : Window
 
             // ── Space check ───────────────────────────────────────────────────
             var studyBytes  = DiscBurner.GetDirectorySize(extractedDir);
-            var freeBytes   = _mediaInfo?.FreeBytes ?? 0L;
+            var freeBytes   = mediaInfo?.FreeBytes ?? 0L;
             // Reserve headroom for file-system overhead: a flat 2% of free space,
             // clamped to 10–50 MB.
             var reserveBytes = Math.Clamp((long)(freeBytes * 0.02), 10 << 20, 50 << 20);
@@ -219,7 +223,7 @@ public partial class MainWindow : Window
             // goes ahead.
             if (freeBytes > 0 && studyBytes > usableBytes)
             {
-                var mediaName = _mediaInfo?.TypeName ?? "disc";
+                var mediaName = mediaInfo?.TypeName ?? "disc";
                 Dispatcher.Invoke(() =>
                 {
                     Log($"ERROR: Study ({DiscBurner.FormatBytes(studyBytes)}) exceeds usable {mediaName} capacity ({DiscBurner.FormatBytes(usableBytes)} after file-system reserve).");
@@ -228,7 +232,7 @@ public partial class MainWindow : Window
                     MessageBox.Show(
                         $"The study is too large for the inserted disc.\n\n" +
                         $"  Study size:  {DiscBurner.FormatBytes(studyBytes)}\n" +
-                        $"  Disc free:   {DiscBurner.FormatBytes(freeBytes)}  ({_mediaInfo?.TypeName})\n" +
+                        $"  Disc free:   {DiscBurner.FormatBytes(freeBytes)}  ({mediaInfo?.TypeName})\n" +
                         $"  Usable:      {DiscBurner.FormatBytes(usableBytes)}  (after file-system reserve)\n\n" +
                         "Insert a disc with enough capacity and try again.",
                         "Not Enough Space",
@@ -244,7 +248,7 @@ public partial class MainWindow : Window
             _burner.StatusChanged   += OnStatusChanged;
 
             var burnedCount = await _burner.BurnAsync(
-                _selectedDriveId, extractedDir, _params.DiscLabel, ct).ConfigureAwait(false);
+                driveId, extractedDir, _params.DiscLabel, ct).ConfigureAwait(false);
 
             _burner.ProgressChanged -= OnBurnProgress;
             _burner.StatusChanged   -= OnStatusChanged;
@@ -254,7 +258,7 @@ public partial class MainWindow : Window
             // ── Verify ────────────────────────────────────────────────────────
             _burner.StatusChanged += OnStatusChanged;
             var (verified, foundCount) = await _burner.VerifyAsync(
-                _selectedDriveId, _params.DiscLabel, burnedCount, ct).ConfigureAwait(false);
+                driveId, _params.DiscLabel, burnedCount, ct).ConfigureAwait(false);
             _burner.StatusChanged -= OnStatusChanged;
 
             Dispatcher.Invoke(() =>
@@ -265,7 +269,7 @@ public partial class MainWindow : Window
 
             // ── Eject ─────────────────────────────────────────────────────────
             _burner.StatusChanged += OnStatusChanged;
-            await Task.Run(() => _burner.Eject(_selectedDriveId)).ConfigureAwait(false);
+            await Task.Run(() => _burner.Eject(driveId)).ConfigureAwait(false);
             _burner.StatusChanged -= OnStatusChanged;
 
             Dispatcher.Invoke(() =>

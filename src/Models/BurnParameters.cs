@@ -50,7 +50,7 @@ public sealed record BurnParameters
 
         return new BurnParameters
         {
-            DownloadUrl = Uri.UnescapeDataString(rawUrl),
+            DownloadUrl = rawUrl,
             DiscLabel = label,
             PatientName = patientName,
             AccessionNumber = accession,

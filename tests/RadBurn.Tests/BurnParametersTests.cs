@@ -24,6 +24,11 @@ public class BurnParametersTests
         Assert.Equal("CT_SMITH_12345", p.DiscLabel);
     }
 
+    [Fact]
+    public void UrlIsDecodedOnceSoItsOwnEncodingStays() =>
+        Assert.Equal("https://pacs.test/get?id=A%2FB&name=Head%20CT",
+            Parse("fenvazoburn://burn?url=https%3A%2F%2Fpacs.test%2Fget%3Fid%3DA%252FB%26name%3DHead%2520CT")!.DownloadUrl);
+
     [Theory]
     [InlineData("modality=MR&patient=Doe,%20Jane&accession=A-1", "MR_DOE_A-1")]
     [InlineData("modality=&patient=&accession=", "DICOM")]
